@@ -42,7 +42,7 @@ public class Phase4UploadTests : IAsyncLifetime
         var t = new DateTimeOffset(2026, 9, 22, hour, 0, 0, TimeSpan.Zero);
         return new NormalizedPunch(
             new PunchIdentity(device, pin, t),
-            source, 0, 1, 0, IsDuplicate: false, 1, "SSR",
+            source, 0, 1, 0, VerifyModeIsCode: false, 1, "SSR",
             DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1,
             PunchTimeStatus.Exact, 2026, 9, 22, hour, 0, 0);
     }

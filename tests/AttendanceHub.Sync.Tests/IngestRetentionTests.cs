@@ -155,10 +155,10 @@ public class IngestRetentionTests : IAsyncLifetime
             "dev1",
             new[] { Raw(oldTime) },
             PunchSource.LiveRealtime,
-            machineNumber: 1,
-            ageThreshold: TimeSpan.FromMinutes(5),
-            safetyOverlap: TimeSpan.FromMinutes(5),
-            catchUpComplete: true);
+            sessionGeneration: 1,
+            syncInterval: TimeSpan.FromMinutes(5),
+            reconciliationWindow: TimeSpan.FromMinutes(5),
+            logProgress: true);
 
         Assert.Equal(1, outcome.ExpiredCount);
         Assert.Equal(0, outcome.Batch.Inserted);

@@ -423,7 +423,7 @@ public class Phase3SqliteStoreTests : IAsyncLifetime
             });
             // The worker thread is set to STA so the enqueue runs on a single-threaded apartment
             // thread, like a COM callback, and not on the test thread.
-            callbackThread.SetApartmentState(ApartmentState.STA);
+            callbackThread.TrySetApartmentState(ApartmentState.STA);
             callbackThread.Start();
             // Join returns only after EnqueueFromCom has come back, so the enqueue call must not
             // block on the database write. Persistence is checked afterwards through FlushAsync.

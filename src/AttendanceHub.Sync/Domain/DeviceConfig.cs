@@ -1,0 +1,22 @@
+namespace AttendanceHub.Sync.Domain;
+
+public record Phase1DeviceConfig(
+    DeviceEndpoint Device, SdkConfig Sdk, SessionConfig Session, RealtimeConfig Realtime,
+    ReadConfig Read, SupervisorConfig Supervisor);
+
+public record DeviceEndpoint(string DeviceId, string DisplayName, string Ip, int Port, int MachineNumber, int CommKey);
+
+public record SdkConfig(int CommTimeoutSeconds, string ExpectedSdkVersion);
+
+public record SessionConfig(int OperationTimeoutMs, int ConnectTimeoutMs);
+
+public record RealtimeConfig(int EventMask, int ChannelCapacity);
+
+/// <summary>FailureRetryBackoffSeconds holds milliseconds: every caller passes milliseconds.</summary>
+public record ReadConfig(
+    string Method, int OverlapMinutes, int MaxCallSeconds, int FailureRetryLimit, int FailureRetryBackoffSeconds,
+    bool TryTimeWindow, int InFlightTimeoutMs, int EverEmptyStreakCircuit, int UnconfirmedEmptyCircuit);
+
+public record SupervisorConfig(
+    int ReconnectDelayMs, int HealthIntervalMs, int ReadIntervalMs, int StaleReadAfterMs,
+    int ReconnectBackoffFactor, int MaxReconnectAttempts, int MaxReconnectBackoffSeconds);

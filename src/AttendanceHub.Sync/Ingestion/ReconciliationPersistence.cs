@@ -1,0 +1,38 @@
+using AttendanceHub.Sync.Domain;
+using AttendanceHub.Sync.Persistence;
+using Microsoft.Extensions.Logging;
+
+namespace AttendanceHub.Sync.Ingestion;
+
+public record ReconciliationOutcome(
+    BatchUpsertResult Batch, bool WatermarkAdvanced, DateTimeOffset? WatermarkBefore, DateTimeOffset? WatermarkAfter,
+    int FutureHoldCount, int ExpiredCount);
+
+/// <summary>
+/// Persists the rows of one log read: classifies each, writes the batch, keeps future-dated rows on
+/// hold, drops expired ones, and moves the device's watermark only from kept, non-future rows and only
+/// when the whole batch committed.
+/// </summary>
+public sealed class ReconciliationPersistence(ISyncStore store, TimeSpan futureSkew, ILogger? logger = null, TimeSpan? punchRetention = null)
+{
+    public async Task<ReconciliationOutcome> PersistReadAsync(string deviceId, IReadOnlyList<RawAttendanceEvent> events,
+        PunchSource source, int sessionGeneration, TimeSpan syncInterval, TimeSpan reconciliationWindow, bool logProgress,
+        CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var punches = events.Select(e => NormalizedPunch.FromRaw(deviceId, e, source, e.MachineNumber, now, futureSkew, punchRetention)).ToList();
+        var batch = await store.UpsertBatchAsync(punches, ct);
+        var before = (await store.GetWatermarkAsync(deviceId, ct))?.LastPersistedPunchTime;
+        var candidate = ReconciliationWatermark.ComputeAdvanceCandidate(punches);
+        var advance = batch.AllCommitted && candidate is not null && (before is null || candidate > before);
+        if (advance)
+            await store.SaveWatermarkAsync(new ReconciliationWatermark(deviceId, candidate, syncInterval, reconciliationWindow, now, sessionGeneration), ct);
+        var outcome = new ReconciliationOutcome(batch, advance, before, advance ? candidate : before,
+            punches.Count(p => p.TimeStatus == PunchTimeStatus.FutureTime), batch.Expired);
+        logger?.Log(logProgress ? LogLevel.Information : LogLevel.Debug,
+            "Read of {Device} (gen {Generation}): {Rows} rows, {Inserted} new, {Duplicates} repeats, {Expired} expired, {Rejected} rejected, {Future} future; watermark {Before} -> {After}",
+            deviceId, sessionGeneration, punches.Count, batch.Inserted, batch.Duplicates, batch.Expired, batch.Rejected,
+            outcome.FutureHoldCount, before, outcome.WatermarkAfter);
+        return outcome;
+    }
+}
