@@ -1,0 +1,22 @@
+namespace AttendanceHub.Sync.Configuration;
+
+/// <summary>The config file's heartbeat section. Absent, or a file that cannot be read, means off.</summary>
+public record HeartbeatConfig(bool Enabled, int IntervalSeconds)
+{
+    private const int DefaultIntervalSeconds = 60;
+
+    public static HeartbeatConfig ParseFromFile(string path)
+    {
+        try
+        {
+            using var doc = Phase1ConfigLoader.Parse(path);
+            var section = Phase1ConfigLoader.Section(doc.RootElement, "heartbeat");
+            return new HeartbeatConfig(Phase1ConfigLoader.Bool(section, "enabled", false),
+                Phase1ConfigLoader.Int(section, "intervalSeconds", DefaultIntervalSeconds));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            return new HeartbeatConfig(false, DefaultIntervalSeconds);
+        }
+    }
+}
