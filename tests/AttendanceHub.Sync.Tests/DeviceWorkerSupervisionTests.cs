@@ -1,0 +1,40 @@
+using AttendanceHub.Sync.Domain;
+using AttendanceHub.Sync.Workers;
+using Xunit;
+
+namespace AttendanceHub.Sync.Tests;
+
+/// <summary>The worker's recovery paths: reconnecting a lost session, retrying a failed read soon.</summary>
+public class DeviceWorkerSupervisionTests
+{
+    [Fact]
+    public async Task Reconnect_Recreates_Only_The_Session_That_Lost_Its_Connection()
+    {
+        var live = new DeviceWorkerV2Tests.ScriptedSession("sup:live");
+        var read = new DeviceWorkerV2Tests.ScriptedSession("sup:read");
+        await using var worker = new DeviceWorker(live, read, DeviceWorkerV2Tests.Config("sup"));
+
+        Assert.False(await worker.TryReconnectAsync());
+        await read.DisconnectAsync();
+        Assert.True(await worker.TryReconnectAsync());
+
+        Assert.Equal((0, 1), (live.RecreateCount, read.RecreateCount));
+        Assert.Equal(1, worker.Health.ReconnectCount);
+    }
+
+    [Fact]
+    public async Task A_Failed_Read_Is_Retried_Within_The_Retry_Limit_Long_Before_The_Interval()
+    {
+        var read = new DeviceWorkerV2Tests.ScriptedSession("retry:read");
+        read.EnqueueRead(new AttendanceReadResult(AttendanceReadStatus.TransportError, "ReadTimeGLogData", "SSR_GetGeneralLogData",
+            [], 0, -2, "connection lost"));
+        // A one-minute interval: only the failure retry can bring the second read within the wait.
+        await using var worker = new DeviceWorker(new DeviceWorkerV2Tests.ScriptedSession("retry:live"), read,
+            DeviceWorkerV2Tests.Config("retry", readIntervalMs: 60_000, failureRetryLimit: 1, failureRetryBackoffMs: 50));
+        await worker.StartAsync();
+
+        await DeviceWorkerV2Tests.WaitUntil(() => worker.Health.ReadsCompleted >= 2, timeoutMs: 6000);
+        Assert.Equal(0, worker.Health.ConsecutiveReadFailures);
+        Assert.Equal("TransportError: connection lost", worker.Health.LastReadError);
+    }
+}
