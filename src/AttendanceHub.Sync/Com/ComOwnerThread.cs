@@ -15,7 +15,6 @@ public sealed class ComOwnerThread(string name, TimeSpan? tickInterval = null) :
     private int _violations;
     private long _lastTickMs;
 
-    public string Name => name;
     public int OwnerManagedThreadId { get; private set; }
     public bool IsRunning => _thread is { IsAlive: true } && !_queue.IsAddingCompleted;
     public long LastTickMs => Interlocked.Read(ref _lastTickMs);

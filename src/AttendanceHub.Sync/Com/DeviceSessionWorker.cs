@@ -26,7 +26,6 @@ public sealed class DeviceSessionWorker(string name, int heartbeatSeconds = 5, i
     private string? _currentOperation;
     private long _operationStartMs;
 
-    public string Name => name;
     public int Generation => Volatile.Read(ref _generation);
     public int OwnerThreadId => _owner?.OwnerManagedThreadId ?? 0;
     public int OwnerThreadStarts => Volatile.Read(ref _ownerStarts);

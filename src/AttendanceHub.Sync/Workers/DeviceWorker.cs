@@ -54,7 +54,7 @@ public sealed class DeviceWorker : IAsyncDisposable
 
     public DeviceWorkerHealth Health => new(Interlocked.Read(ref _readsCompleted), Interlocked.Read(ref _readSuccesses),
         Volatile.Read(ref _consecutiveFailures), _lastSuccessAt, _lastFailureAt, _lastError, Interlocked.Read(ref _realtimeReceived),
-        Interlocked.Read(ref _channelDrops) + _live.EventsDropped, Volatile.Read(ref _reconnects));
+        Interlocked.Read(ref _channelDrops) + _live.EventsDropped + (_ingress?.Dropped ?? 0), Volatile.Read(ref _reconnects));
 
     private void OnLiveEvent(RawAttendanceEvent raw)
     {
