@@ -78,7 +78,7 @@ public sealed class ComSession : IZkComSession
     {
         var error = await _worker.InvokeAsync("RegEvent", z => z.RegEvent(_machineNumber, eventMask) ? 0 : DeviceSessionWorker.LastError(z),
             _operationTimeout).WaitAsync(cancellationToken);
-        if (error != 0) throw new ZkSdkException("RegEvent", error, $"RegEvent({eventMask}) failed with SDK error {error}");
+        if (error != 0) throw new ZkSdkException("RegEvent", $"RegEvent({eventMask}) failed with SDK error {error}");
     }
 
     /// <summary>A new owner thread, a new CZKEM, the next generation, connected; live events must be registered again.</summary>

@@ -3,10 +3,9 @@ using zkemkeeper;
 
 namespace AttendanceHub.Sync.Com;
 
-public sealed class ZkSdkException(string apiName, int errorCode, string message) : Exception(message)
+public sealed class ZkSdkException(string apiName, string message) : Exception(message)
 {
     public string ApiName => apiName;
-    public int ErrorCode => errorCode;
 }
 
 /// <summary>
@@ -104,7 +103,7 @@ public sealed class DeviceSessionWorker(string name, int heartbeatSeconds = 5, i
             await old.DisposeAsync();
         }
         var error = await ConnectAsync(ip, port, commKey, SetupTimeout).WaitAsync(ct);
-        if (error != 0) throw new ZkSdkException("Connect_Net", error, $"Connect_Net {ip}:{port} failed with SDK error {error}");
+        if (error != 0) throw new ZkSdkException("Connect_Net", $"Connect_Net {ip}:{port} failed with SDK error {error}");
     }
 
     internal static int LastError(CZKEM z)

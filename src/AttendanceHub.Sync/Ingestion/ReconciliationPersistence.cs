@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace AttendanceHub.Sync.Ingestion;
 
 public record ReconciliationOutcome(
-    BatchUpsertResult Batch, bool WatermarkAdvanced, DateTimeOffset? WatermarkBefore, DateTimeOffset? WatermarkAfter,
+    BatchUpsertResult Batch, bool WatermarkAdvanced, DateTimeOffset? WatermarkAfter,
     int FutureHoldCount, int ExpiredCount);
 
 /// <summary>
@@ -27,7 +27,7 @@ public sealed class ReconciliationPersistence(ISyncStore store, TimeSpan futureS
         var advance = batch.AllCommitted && candidate is not null && (before is null || candidate > before);
         if (advance)
             await store.SaveWatermarkAsync(new ReconciliationWatermark(deviceId, candidate, syncInterval, reconciliationWindow, now, sessionGeneration), ct);
-        var outcome = new ReconciliationOutcome(batch, advance, before, advance ? candidate : before,
+        var outcome = new ReconciliationOutcome(batch, advance, advance ? candidate : before,
             punches.Count(p => p.TimeStatus == PunchTimeStatus.FutureTime), batch.Expired);
         logger?.Log(logProgress ? LogLevel.Information : LogLevel.Debug,
             "Read of {Device} (gen {Generation}): {Rows} rows, {Inserted} new, {Duplicates} repeats, {Expired} expired, {Rejected} rejected, {Future} future; watermark {Before} -> {After}",

@@ -45,12 +45,12 @@ public static class OutboxTransitions
     };
 }
 
-public record PunchUpsertResult(PunchUpsertKind Kind, long? LocalId);
+public record PunchUpsertResult(PunchUpsertKind Kind);
 
 /// <summary>AllCommitted: the batch was written whole, with no row rejected.</summary>
 public record BatchUpsertResult(int Inserted, int Duplicates, int Expired, int Rejected, bool AllCommitted);
 
-public record StoredPunch(long LocalId, PunchIdentity Identity, PunchSource Source, PunchTimeStatus TimeStatus, int OccurrenceCount, string UploadState);
+public record StoredPunch(long LocalId, PunchIdentity Identity, PunchSource Source, int OccurrenceCount, string UploadState);
 
 public record UploadStats(long Pending, long Sending, long Sent, long Retry, long Dlq);
 

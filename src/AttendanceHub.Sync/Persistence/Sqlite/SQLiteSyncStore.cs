@@ -57,7 +57,7 @@ public sealed class SQLiteSyncStore(string path, ILogger? logger = null, bool cr
             last_session_generation INTEGER NOT NULL);
         """;
 
-    private const string RowColumns = "local_id, device_id, personnel_code, punch_time, source, time_status, occurrence_count, upload_state";
+    private const string RowColumns = "local_id, device_id, personnel_code, punch_time, source, occurrence_count, upload_state";
 
     private readonly SemaphoreSlim _gate = new(1, 1);
     private SqliteConnection? _db;
@@ -97,8 +97,8 @@ public sealed class SQLiteSyncStore(string path, ILogger? logger = null, bool cr
             using var tx = db.BeginTransaction();
             foreach (var p in punches)
             {
-                if (p.TimeStatus == PunchTimeStatus.TooOld) { items.Add(new(PunchUpsertKind.Expired, null)); continue; }
-                if (p.TimeStatus == PunchTimeStatus.MissingTime) { items.Add(new(PunchUpsertKind.Rejected, null)); continue; }
+                if (p.TimeStatus == PunchTimeStatus.TooOld) { items.Add(new(PunchUpsertKind.Expired)); continue; }
+                if (p.TimeStatus == PunchTimeStatus.MissingTime) { items.Add(new(PunchUpsertKind.Rejected)); continue; }
                 var key = new (string, object?)[] { ("$d", p.Identity.DeviceId), ("$c", p.PersonnelCode), ("$t", Ts(p.PunchTime)), ("$now", now) };
                 using var insert = Cmd(db, tx, """
                     INSERT INTO attendance_punches (device_id, personnel_code, punch_time, source, machine_number, workcode,
@@ -107,18 +107,17 @@ public sealed class SQLiteSyncStore(string path, ILogger? logger = null, bool cr
                     VALUES ($d, $c, $t, $source, $machine, $workcode, $verify, $isCode, $format, $method, $readAt, $firstSeen, $now,
                         $seen, $status)
                     ON CONFLICT (device_id, personnel_code, punch_time) DO NOTHING
-                    RETURNING local_id
                     """, [.. key, ("$source", p.Source.ToString()), ("$machine", p.MachineNumber), ("$workcode", p.Workcode),
                     ("$verify", p.VerifyCode), ("$isCode", p.VerifyModeIsCode), ("$format", p.Format), ("$method", p.ReadMethod),
                     ("$readAt", Ts(p.ReadAtUtc)), ("$firstSeen", Ts(p.FirstSeenAtUtc)), ("$seen", Math.Max(1, p.SeenCount)),
                     ("$status", (int)p.TimeStatus)]);
-                if (insert.ExecuteScalar() is long inserted) { items.Add(new(PunchUpsertKind.Inserted, inserted)); continue; }
+                if (insert.ExecuteNonQuery() == 1) { items.Add(new(PunchUpsertKind.Inserted)); continue; }
                 using var repeat = Cmd(db, tx, """
                     UPDATE attendance_punches SET occurrence_count = occurrence_count + 1, last_seen_at_utc = $now
                     WHERE device_id = $d AND personnel_code = $c AND punch_time = $t
-                    RETURNING local_id
                     """, key);
-                items.Add(new(PunchUpsertKind.Duplicate, (long)repeat.ExecuteScalar()!));
+                repeat.ExecuteNonQuery();
+                items.Add(new(PunchUpsertKind.Duplicate));
             }
             tx.Commit();
             Interlocked.Increment(ref _batchesCommitted);
@@ -346,7 +345,7 @@ public sealed class SQLiteSyncStore(string path, ILogger? logger = null, bool cr
             var rows = new List<StoredPunch>();
             while (r.Read())
                 rows.Add(new StoredPunch(r.GetInt64(0), new PunchIdentity(r.GetString(1), r.GetString(2), ParseTs(r.GetString(3))),
-                    Enum.Parse<PunchSource>(r.GetString(4)), (PunchTimeStatus)r.GetInt32(5), r.GetInt32(6), r.GetString(7)));
+                    Enum.Parse<PunchSource>(r.GetString(4)), r.GetInt32(5), r.GetString(6)));
             return rows;
         }
     }
