@@ -1,12 +1,33 @@
 using AttendanceHub.Sync.Domain;
+using AttendanceHub.Sync.Ingestion;
+using AttendanceHub.Sync.Persistence.Sqlite;
 using AttendanceHub.Sync.Workers;
 using Xunit;
 
 namespace AttendanceHub.Sync.Tests;
 
-/// <summary>The worker's recovery paths: reconnecting a lost session, retrying a failed read soon.</summary>
+/// <summary>The worker's recovery paths: resuming from the saved watermark, reconnecting a lost session, retrying a failed read soon.</summary>
 public class DeviceWorkerSupervisionTests
 {
+    [Fact]
+    public async Task After_A_Restart_The_First_Read_Starts_At_The_Saved_Watermark_Less_The_Overlap()
+    {
+        var dbPath = Path.Combine(Path.GetTempPath(), "ahub-sup", Guid.NewGuid().ToString("N") + ".db");
+        await using var store = new SQLiteSyncStore(dbPath);
+        await store.InitializeAsync();
+        var saved = DateTimeOffset.UtcNow.AddDays(-3);
+        await store.SaveWatermarkAsync(new ReconciliationWatermark("resume", saved, TimeSpan.FromSeconds(1), TimeSpan.FromHours(1),
+            saved, 1));
+        await using var worker = new DeviceWorker(new DeviceWorkerV2Tests.ScriptedSession("resume:live"),
+            new DeviceWorkerV2Tests.ScriptedSession("resume:read"), DeviceWorkerV2Tests.Config("resume", readIntervalMs: 60_000),
+            new ReconciliationPersistence(store, TimeSpan.FromMinutes(5)));
+        await worker.StartAsync();
+
+        var read = await worker.ReadOnceAsync();
+
+        Assert.Equal(saved.AddMinutes(-60), read.Request.From);
+    }
+
     [Fact]
     public async Task Reconnect_Recreates_Only_The_Session_That_Lost_Its_Connection()
     {

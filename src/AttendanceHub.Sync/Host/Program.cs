@@ -53,7 +53,6 @@ public static class Program
             config.Device.Port, Path.GetFullPath(DatabasePath), Path.GetFullPath(LogPath));
 
         await using var watchdog = new DeliveryWatchdog(store, () => [deviceId], loggerFactory.CreateLogger<DeliveryWatchdog>());
-        watchdog.Start(WatchdogInterval);
 
         var tasks = new List<Task>
         {
@@ -73,6 +72,7 @@ public static class Program
             });
             uploads = new UploadRuntime(store, client, RetryPolicy.Default, loggerFactory.CreateLogger<UploadRuntime>());
             tasks.Add(uploads.RunAsync(deviceId, upload.PollingIntervalMs, upload.BatchSize, ct));
+            watchdog.Start(WatchdogInterval);
             log.LogInformation("Upload to {Base} every {Interval} ms", upload.BaseAddress, upload.PollingIntervalMs);
 
             var heartbeat = HeartbeatConfig.ParseFromFile(configPath);
@@ -100,7 +100,7 @@ public static class Program
         var h = worker.Health;
         var d = runtime.Config.Device;
         return HeartbeatReporter.Build(d.Ip, d.Port, runtime.LiveSession.IsConnected && runtime.ReadSession.IsConnected,
-            device?.DeviceResponsive ?? false, device?.FirmwareVersion, device?.UserCount, device?.LogCount, h.LastReadSuccessAt,
+            device?.DeviceResponsive ?? false, device?.FirmwareVersion, device?.UserCount, device?.DeviceResponsive == true ? device.LogCount : null, h.LastReadSuccessAt,
             h.LastReadFailureAt, h.LastReadError, h.ConsecutiveReadFailures, h.ReconnectCount, h.ReadSuccesses);
     }
 

@@ -9,9 +9,9 @@ public record ReconciliationOutcome(
     int FutureHoldCount, int ExpiredCount);
 
 /// <summary>
-/// Persists the rows of one log read: classifies each, writes the batch, keeps future-dated rows on
-/// hold, drops expired ones, and moves the device's watermark only from kept, non-future rows and only
-/// when the whole batch committed.
+/// Persists the rows of one log read: classifies each, writes the batch (future-dated rows are stored and
+/// uploaded like the others), drops expired ones, and moves the device's watermark only from kept,
+/// non-future rows and only when the whole batch committed.
 /// </summary>
 public sealed class ReconciliationPersistence(ISyncStore store, TimeSpan futureSkew, ILogger? logger = null, TimeSpan? punchRetention = null)
 {
@@ -22,7 +22,7 @@ public sealed class ReconciliationPersistence(ISyncStore store, TimeSpan futureS
         var now = DateTimeOffset.UtcNow;
         var punches = events.Select(e => NormalizedPunch.FromRaw(deviceId, e, source, e.MachineNumber, now, futureSkew, punchRetention)).ToList();
         var batch = await store.UpsertBatchAsync(punches, ct);
-        var before = (await store.GetWatermarkAsync(deviceId, ct))?.LastPersistedPunchTime;
+        var before = await GetSavedWatermarkAsync(deviceId, ct);
         var candidate = ReconciliationWatermark.ComputeAdvanceCandidate(punches);
         var advance = batch.AllCommitted && candidate is not null && (before is null || candidate > before);
         if (advance)
@@ -35,4 +35,8 @@ public sealed class ReconciliationPersistence(ISyncStore store, TimeSpan futureS
             outcome.FutureHoldCount, before, outcome.WatermarkAfter);
         return outcome;
     }
+
+    /// <summary>The device's saved watermark, where the next read resumes after a restart.</summary>
+    public async Task<DateTimeOffset?> GetSavedWatermarkAsync(string deviceId, CancellationToken ct = default)
+        => (await store.GetWatermarkAsync(deviceId, ct))?.LastPersistedPunchTime;
 }

@@ -70,9 +70,10 @@ public sealed class DeviceWorker : IAsyncDisposable
         _ingress?.EnqueueFromCom(raw, _config.Device.MachineNumber);
     }
 
-    /// <summary>Starts and connects both sessions, registers live events, probes the terminal and starts the read scheduler.</summary>
+    /// <summary>Takes the saved watermark, starts and connects both sessions, registers live events, probes the terminal and starts the read scheduler.</summary>
     public async Task StartAsync(CancellationToken ct = default)
     {
+        if (_persistence is not null) _watermark = await _persistence.GetSavedWatermarkAsync(DeviceId, ct);
         await _live.InitializeAsync(ct);
         if (!SharedSession) await _read.InitializeAsync(ct);
         if (await TryConnectAsync(_live, ct)) await _live.RegEventAsync(_config.Realtime.EventMask, ct);
