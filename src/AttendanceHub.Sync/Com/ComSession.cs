@@ -176,7 +176,7 @@ public sealed class ComSession : IZkComSession
             var error = responsive ? 0 : DeviceSessionWorker.LastError(z);
             var hasUsers = z.GetDeviceStatus(_machineNumber, 2, ref users);
             var hasFirmware = z.GetFirmwareVersion(_machineNumber, ref firmware);
-            return new FunctionalHealth(IsConnected, responsive, _lastReadComplete, _lastReadApi, error, logs,
+            return new FunctionalHealth(IsConnected, responsive, _lastReadComplete, _lastReadApi, error, responsive ? logs : null,
                 hasFirmware ? firmware : null, hasUsers ? users : null);
         }, _operationTimeout).WaitAsync(cancellationToken);
     }

@@ -39,5 +39,5 @@ public record DeviceCapability(
     int BackendReadableCount, string AvailableMethod, string LiveRealtimeMethod, IReadOnlyList<string> Notes);
 
 public record FunctionalHealth(
-    bool Connected, bool DeviceResponsive, bool ReadPathAvailable, string ReadApi, int LastErrorCode, int LogCount,
+    bool Connected, bool DeviceResponsive, bool ReadPathAvailable, string ReadApi, int LastErrorCode, int? LogCount,
     string? FirmwareVersion, int? UserCount);

@@ -100,7 +100,7 @@ public static class Program
         var h = worker.Health;
         var d = runtime.Config.Device;
         return HeartbeatReporter.Build(d.Ip, d.Port, runtime.LiveSession.IsConnected && runtime.ReadSession.IsConnected,
-            device?.DeviceResponsive ?? false, device?.FirmwareVersion, device?.UserCount, device?.DeviceResponsive == true ? device.LogCount : null, h.LastReadSuccessAt,
+            device?.DeviceResponsive ?? false, device?.FirmwareVersion, device?.UserCount, device?.LogCount, h.LastReadSuccessAt,
             h.LastReadFailureAt, h.LastReadError, h.ConsecutiveReadFailures, h.ReconnectCount, h.ReadSuccesses);
     }
 
