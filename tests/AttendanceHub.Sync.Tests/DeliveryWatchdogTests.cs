@@ -55,9 +55,9 @@ public class DeliveryWatchdogTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _store.DisposeAsync();
-        // Cleanup is best effort; a locked or missing directory must not fail a test that already
+        // Cleanup is best effort; a locked or missing file must not fail a test that already
         // passed.
-        try { Directory.Delete(Path.GetDirectoryName(_dbPath)!, recursive: true); } catch { }
+        try { File.Delete(_dbPath); } catch { }
     }
 
     private async Task SeedAsync(int count, int startSecond)

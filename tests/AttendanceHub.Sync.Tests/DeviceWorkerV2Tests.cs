@@ -264,8 +264,9 @@ public class DeviceWorkerV2Tests
             var punches = await store.ListPunchesAsync("v2-recon", 10);
             Assert.Single(punches);
             Assert.Equal("123", punches[0].Identity.PersonnelCode);
-            // Exactly 2, not at least 2. With a 120 ms interval, a third read in this time would
-            // show the scheduler running more often than configured.
+            // Exactly 2, not at least 2. The worker never starts reads closer than 2 s apart,
+            // whatever the 120 ms interval asks, so a third read in this time would show it
+            // reading the terminal more often than that.
             Assert.Equal(2L, worker.Health.ReadsCompleted);
             Assert.Equal(0, live.RecreateCount);
             Assert.Equal(0, read.RecreateCount);

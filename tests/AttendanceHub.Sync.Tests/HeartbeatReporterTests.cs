@@ -109,10 +109,9 @@ public class HeartbeatReporterTests
         var raw = j.GetProperty("last_successful_read_at").GetString()!;
         var parsed = DateTimeOffset.Parse(raw, null, DateTimeStyles.RoundtripKind);
 
-        // Compares against the offset in force now, so on a machine whose zone changes offset
-        // between now and the test instant this check follows the current offset, not the
-        // instant's.
-        Assert.Equal(TimeZoneInfo.Local.GetUtcOffset(DateTime.Now), parsed.Offset);
+        // The offset the local zone has at the instant itself, which in a daylight-saving zone
+        // may differ from the offset in force now.
+        Assert.Equal(TimeZoneInfo.Local.GetUtcOffset(instant), parsed.Offset);
         // Same instant in UTC: 09:22:57Z must stay 09:22:57Z after the offset is applied, so only
         // the representation changes.
         Assert.Equal(instant.ToUniversalTime(), parsed.ToUniversalTime());

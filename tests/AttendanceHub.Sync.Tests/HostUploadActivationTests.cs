@@ -43,9 +43,9 @@ public class HostUploadActivationTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _store.DisposeAsync();
-        // Deletes the whole shared directory; failures are swallowed because another test may
-        // still hold a file there.
-        try { Directory.Delete(Path.GetDirectoryName(_dbPath)!, recursive: true); } catch { }
+        // Deletes only this test's file, since other tests and runs share the directory; failures
+        // are swallowed.
+        try { File.Delete(_dbPath); } catch { }
     }
 
     private static NormalizedPunch Punch(string pin, int hour, string device = "act-dev")

@@ -33,8 +33,8 @@ public class IngestRetentionTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _store.DisposeAsync();
-        // Cleanup is best effort; a locked or already-removed folder must not fail the test run.
-        try { Directory.Delete(Path.GetDirectoryName(_dbPath)!, recursive: true); } catch { }
+        // Cleanup is best effort and removes only this test's file, as the folder is shared.
+        try { File.Delete(_dbPath); } catch { }
     }
 
     /// <summary>

@@ -30,8 +30,8 @@ public class LedgerPruneTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _store.DisposeAsync();
-        // Cleanup is best effort; a failure to delete the temp folder is ignored.
-        try { Directory.Delete(Path.GetDirectoryName(_dbPath)!, recursive: true); } catch { /* ignore */ }
+        // Cleanup is best effort; a failure to delete the temp file is ignored.
+        try { File.Delete(_dbPath); } catch { /* ignore */ }
     }
 
     private static NormalizedPunch Punch(string pin, DateTimeOffset time, string device = "dev1")

@@ -32,9 +32,9 @@ public class Phase3SqliteStoreTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _store.DisposeAsync();
-        // Cleanup removes the whole shared temp folder. Any failure is ignored so it cannot hide
-        // the test's own result.
-        try { Directory.Delete(Path.GetDirectoryName(_dbPath)!, recursive: true); } catch { }
+        // Cleanup removes only this test's file, since the temp folder is shared. Any failure is
+        // ignored so it cannot hide the test's own result.
+        try { File.Delete(_dbPath); } catch { }
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────

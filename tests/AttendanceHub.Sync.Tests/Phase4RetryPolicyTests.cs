@@ -15,7 +15,7 @@ public class Phase4RetryPolicyTests
         var d5 = pol.ComputeDelay(5, new Random(1));
         var d20 = pol.ComputeDelay(20, new Random(1));
         // 指数退避至上限；附加 jitter 后不得超过 650ms（另留 1ms 容差）
-        Assert.True(d1 < d5 || d5 >= d1); // smoke: seeded randomness
+        Assert.True(d1 < d5);
         // Attempt 20 is far past the point where exponential growth hits the 500ms cap, so only
         // the cap plus jitter bounds it.
         Assert.True(d20 <= TimeSpan.FromMilliseconds(650) + TimeSpan.FromMilliseconds(1));

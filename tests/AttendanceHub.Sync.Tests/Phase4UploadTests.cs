@@ -30,7 +30,7 @@ public class Phase4UploadTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _store.DisposeAsync();
-        try { Directory.Delete(Path.GetDirectoryName(_dbPath)!, true); } catch { /* ignore */ }
+        try { File.Delete(_dbPath); } catch { /* ignore */ }
     }
 
     /// <summary>

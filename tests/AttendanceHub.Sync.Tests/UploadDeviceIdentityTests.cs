@@ -56,7 +56,7 @@ public class UploadDeviceIdentityTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _store.DisposeAsync();
-        try { Directory.Delete(Path.GetDirectoryName(_dbPath)!, true); } catch { }
+        try { File.Delete(_dbPath); } catch { }
     }
 
     private static string FindRepoConfig()
