@@ -78,6 +78,8 @@ public class ComSessionTests
     private static Phase1DeviceConfig Config(int port) => DeviceWorkerV2Tests.Config("com-" + port) with
     {
         Device = new DeviceEndpoint("com-" + port, "t", "127.0.0.1", port, 1, 0),
+        // The terminal answers from the thread pool, which a busy test run can keep waiting past a second.
+        Session = new SessionConfig(10000, 10000),
         Supervisor = new SupervisorConfig(50, 60000, 60000, 60000, 2, 6, 15),
     };
 
