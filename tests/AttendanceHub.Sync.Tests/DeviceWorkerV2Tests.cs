@@ -22,7 +22,7 @@ public class DeviceWorkerV2Tests
     // ------------------------------------------------------------------
     // Config helper
     // ------------------------------------------------------------------
-    internal static Phase1DeviceConfig Config(
+    internal static DeviceConfig Config(
         string deviceId = "v2-test",
         int readIntervalMs = 100,
         int failureRetryLimit = 0,

@@ -13,7 +13,7 @@ public class GenerationRejectionTests
         var session = new FakeSession();
         // Only the endpoint and read settings need realistic shapes here; the worker is driven
         // entirely by Emit, so timing values just have to be valid.
-        var cfg = new Phase1DeviceConfig(
+        var cfg = new DeviceConfig(
             new DeviceEndpoint("t1", "t", "127.0.0.1", 4370, 1, 0),
             new SdkConfig(5, "6.3.1.45"),
             new SessionConfig(5_000, 5_000),

@@ -169,7 +169,7 @@ public class UploadDeviceIdentityTests : IAsyncLifetime
     public void Repo_Config_Keeps_Acquisition_Identity_And_Upload_Disabled()
     {
         // 采集身份保持不变；config/phase1.device.json 的 upload 段本就默认 disabled、未配置 apiToken。
-        var cfg = Phase1ConfigLoader.Load(FindRepoConfig());
+        var cfg = ConfigLoader.Load(FindRepoConfig());
         Assert.Equal(LocalDevice, cfg.Device.DeviceId);
         var up = UploadRuntime.ParseFromFile(FindRepoConfig());
         // The repo config ships with upload disabled and no apiToken, so no upload runtime is
@@ -188,7 +188,7 @@ public class UploadDeviceIdentityTests : IAsyncLifetime
             // The upload identity is read from upload.deviceId, independent of device.deviceId.
             Assert.Equal(LaravelDevice, up!.DeviceId);
             // 采集身份保持不变。
-            var cfg = Phase1ConfigLoader.Load(path);
+            var cfg = ConfigLoader.Load(path);
             Assert.Equal(LocalDevice, cfg.Device.DeviceId);
         }
         finally { try { File.Delete(path); } catch { } }

@@ -9,10 +9,10 @@ public record HeartbeatConfig(bool Enabled, int IntervalSeconds)
     {
         try
         {
-            using var doc = Phase1ConfigLoader.Parse(path);
-            var section = Phase1ConfigLoader.Section(doc.RootElement, "heartbeat");
-            return new HeartbeatConfig(Phase1ConfigLoader.Bool(section, "enabled", false),
-                Phase1ConfigLoader.Int(section, "intervalSeconds", DefaultIntervalSeconds));
+            using var doc = ConfigLoader.Parse(path);
+            var section = ConfigLoader.Section(doc.RootElement, "heartbeat");
+            return new HeartbeatConfig(ConfigLoader.Bool(section, "enabled", false),
+                ConfigLoader.Int(section, "intervalSeconds", DefaultIntervalSeconds));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {

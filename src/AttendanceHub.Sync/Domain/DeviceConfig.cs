@@ -1,6 +1,6 @@
 namespace AttendanceHub.Sync.Domain;
 
-public record Phase1DeviceConfig(
+public record DeviceConfig(
     DeviceEndpoint Device, SdkConfig Sdk, SessionConfig Session, RealtimeConfig Realtime,
     ReadConfig Read, SupervisorConfig Supervisor);
 

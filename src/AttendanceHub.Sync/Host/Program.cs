@@ -25,7 +25,7 @@ public static class Program
     public static async Task<int> Main(string[] args)
     {
         var configPath = args.Length > 0 ? args[0] : "config/phase1.device.json";
-        var config = Phase1ConfigLoader.Load(configPath);
+        var config = ConfigLoader.Load(configPath);
         var deviceId = config.Device.DeviceId;
 
         Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);

@@ -46,16 +46,16 @@ public sealed class UploadRuntime(ISyncStore store, IUploadApiClient client, Ret
     /// <summary>Null when upload is disabled or has no apiToken or base address.</summary>
     public static UploadConfig? ParseFromFile(string path)
     {
-        using var doc = Phase1ConfigLoader.Parse(path);
-        var upload = Phase1ConfigLoader.Section(doc.RootElement, "upload");
-        var token = Phase1ConfigLoader.Str(upload, "apiToken");
-        if (!Phase1ConfigLoader.Bool(upload, "enabled", false) || string.IsNullOrWhiteSpace(token)
-            || !Uri.TryCreate(Phase1ConfigLoader.Str(upload, "baseAddress"), UriKind.Absolute, out var baseAddress))
+        using var doc = ConfigLoader.Parse(path);
+        var upload = ConfigLoader.Section(doc.RootElement, "upload");
+        var token = ConfigLoader.Str(upload, "apiToken");
+        if (!ConfigLoader.Bool(upload, "enabled", false) || string.IsNullOrWhiteSpace(token)
+            || !Uri.TryCreate(ConfigLoader.Str(upload, "baseAddress"), UriKind.Absolute, out var baseAddress))
             return null;
-        return new UploadConfig(baseAddress, Phase1ConfigLoader.Str(upload, "batchPath") ?? "/api/v1/sync/punches",
-            TimeSpan.FromSeconds(Phase1ConfigLoader.Int(upload, "timeoutSeconds", 30)), Phase1ConfigLoader.Int(upload, "batchSize", 200),
-            Phase1ConfigLoader.Int(upload, "maxConcurrency", 1), Phase1ConfigLoader.Int(upload, "pollingIntervalMs", 15000),
-            token, Phase1ConfigLoader.Str(upload, "deviceId"));
+        return new UploadConfig(baseAddress, ConfigLoader.Str(upload, "batchPath") ?? "/api/v1/sync/punches",
+            TimeSpan.FromSeconds(ConfigLoader.Int(upload, "timeoutSeconds", 30)), ConfigLoader.Int(upload, "batchSize", 200),
+            ConfigLoader.Int(upload, "maxConcurrency", 1), ConfigLoader.Int(upload, "pollingIntervalMs", 15000),
+            token, ConfigLoader.Str(upload, "deviceId"));
     }
 
     public ValueTask DisposeAsync()

@@ -5,13 +5,13 @@ using Microsoft.Extensions.Logging;
 namespace AttendanceHub.Sync.Oversight;
 
 /// <summary>A configured terminal's live and read sessions, as DualComDevice makes them.</summary>
-public sealed class DeviceRuntime(Phase1DeviceConfig config, DualComDevice device)
+public sealed class DeviceRuntime(DeviceConfig config, DualComDevice device)
 {
-    public Phase1DeviceConfig Config => config;
+    public DeviceConfig Config => config;
     public ComSession LiveSession => device.Live;
     public ComSession ReadSession => device.Read;
 
-    public static DeviceRuntime Create(Phase1DeviceConfig config, ILoggerFactory loggerFactory)
+    public static DeviceRuntime Create(DeviceConfig config, ILoggerFactory loggerFactory)
     {
         var d = config.Device;
         return new DeviceRuntime(config, new DualComDevice(d.DeviceId, d.Ip, d.Port, d.MachineNumber, 1, d.CommKey, config.Session, loggerFactory));

@@ -23,7 +23,7 @@ public sealed class DeviceWorker : IAsyncDisposable
     private static readonly TimeSpan MinReadGap = TimeSpan.FromSeconds(2);
 
     private readonly IZkComSession _live, _read;
-    private readonly Phase1DeviceConfig _config;
+    private readonly DeviceConfig _config;
     private readonly ReconciliationPersistence? _persistence;
     private readonly LivePunchIngress? _ingress;
     private readonly ILogger? _logger;
@@ -36,7 +36,7 @@ public sealed class DeviceWorker : IAsyncDisposable
     private long _stale, _realtimeReceived, _channelDrops, _readsCompleted, _readSuccesses;
     private int _consecutiveFailures, _reconnects, _disposed;
 
-    public DeviceWorker(IZkComSession live, IZkComSession read, Phase1DeviceConfig config,
+    public DeviceWorker(IZkComSession live, IZkComSession read, DeviceConfig config,
         ReconciliationPersistence? reconciliationPersistence = null, LivePunchIngress? livePunchIngress = null, ILogger? logger = null)
     {
         (_live, _read, _config, _persistence, _ingress, _logger) = (live, read, config, reconciliationPersistence, livePunchIngress, logger);

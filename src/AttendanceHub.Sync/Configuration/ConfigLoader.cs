@@ -4,16 +4,16 @@ using AttendanceHub.Sync.Domain;
 namespace AttendanceHub.Sync.Configuration;
 
 /// <summary>Reads the device config file; a key missing from the file takes a plain default.</summary>
-public static class Phase1ConfigLoader
+public static class ConfigLoader
 {
-    public static Phase1DeviceConfig Load(string path)
+    public static DeviceConfig Load(string path)
     {
         using var doc = Parse(path);
         var root = doc.RootElement;
         JsonElement device = Section(root, "device"), sdk = Section(root, "sdk"), session = Section(root, "session"),
             realtime = Section(root, "realtime"), read = Section(root, "read"), supervisor = Section(root, "supervisor");
         var deviceId = Str(device, "deviceId") ?? "device-1";
-        return new Phase1DeviceConfig(
+        return new DeviceConfig(
             new DeviceEndpoint(deviceId, Str(device, "displayName") ?? deviceId, Str(device, "ip") ?? "127.0.0.1",
                 Int(device, "port", 4370), Int(device, "machineNumber", 1), Int(device, "commKey", 0)),
             new SdkConfig(Int(sdk, "commTimeoutSeconds", 5), Str(sdk, "expectedSdkVersion") ?? ""),
