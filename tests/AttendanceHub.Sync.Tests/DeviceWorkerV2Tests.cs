@@ -38,7 +38,7 @@ public class DeviceWorkerV2Tests
                 OverlapMinutes: 60,
                 MaxCallSeconds: 100,
                 FailureRetryLimit: failureRetryLimit,
-                FailureRetryBackoffSeconds: failureRetryBackoffMs,
+                FailureRetryBackoffMs: failureRetryBackoffMs,
                 TryTimeWindow: tryTimeWindow,
                 InFlightTimeoutMs: 15000,
                 EverEmptyStreakCircuit: 10,

@@ -12,9 +12,8 @@ public record SessionConfig(int OperationTimeoutMs, int ConnectTimeoutMs);
 
 public record RealtimeConfig(int EventMask, int ChannelCapacity);
 
-/// <summary>FailureRetryBackoffSeconds holds milliseconds: every caller passes milliseconds.</summary>
 public record ReadConfig(
-    string Method, int OverlapMinutes, int MaxCallSeconds, int FailureRetryLimit, int FailureRetryBackoffSeconds,
+    string Method, int OverlapMinutes, int MaxCallSeconds, int FailureRetryLimit, int FailureRetryBackoffMs,
     bool TryTimeWindow, int InFlightTimeoutMs, int EverEmptyStreakCircuit, int UnconfirmedEmptyCircuit);
 
 public record SupervisorConfig(

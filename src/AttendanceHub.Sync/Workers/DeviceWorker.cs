@@ -115,7 +115,7 @@ public sealed class DeviceWorker : IAsyncDisposable
             {
                 var result = await ReadOnceAsync(ct);
                 var retrySoon = !result.IsComplete && Volatile.Read(ref _consecutiveFailures) <= _config.Read.FailureRetryLimit;
-                var wait = retrySoon ? TimeSpan.FromMilliseconds(_config.Read.FailureRetryBackoffSeconds) : ReadInterval;
+                var wait = retrySoon ? TimeSpan.FromMilliseconds(_config.Read.FailureRetryBackoffMs) : ReadInterval;
                 await Task.Delay(wait > MinReadGap ? wait : MinReadGap, ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
