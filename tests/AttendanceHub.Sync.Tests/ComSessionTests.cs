@@ -75,7 +75,7 @@ public class ComSessionTests
         }
     }
 
-    private static DeviceConfig Config(int port) => DeviceWorkerV2Tests.Config("com-" + port) with
+    private static DeviceConfig Config(int port) => DeviceWorkerTests.Config("com-" + port) with
     {
         Device = new DeviceEndpoint("com-" + port, "t", "127.0.0.1", port, 1, 0),
         // The terminal answers from the thread pool, which a busy test run can keep waiting past a second.

@@ -18,8 +18,8 @@ public class DeviceWorkerSupervisionTests
         var saved = DateTimeOffset.UtcNow.AddDays(-3);
         await store.SaveWatermarkAsync(new ReconciliationWatermark("resume", saved, TimeSpan.FromSeconds(1), TimeSpan.FromHours(1),
             saved, 1));
-        await using var worker = new DeviceWorker(new DeviceWorkerV2Tests.ScriptedSession("resume:live"),
-            new DeviceWorkerV2Tests.ScriptedSession("resume:read"), DeviceWorkerV2Tests.Config("resume", readIntervalMs: 60_000),
+        await using var worker = new DeviceWorker(new DeviceWorkerTests.ScriptedSession("resume:live"),
+            new DeviceWorkerTests.ScriptedSession("resume:read"), DeviceWorkerTests.Config("resume", readIntervalMs: 60_000),
             new ReconciliationPersistence(store, TimeSpan.FromMinutes(5)));
         await worker.StartAsync();
 
@@ -31,9 +31,9 @@ public class DeviceWorkerSupervisionTests
     [Fact]
     public async Task Reconnect_Recreates_Only_The_Session_That_Lost_Its_Connection()
     {
-        var live = new DeviceWorkerV2Tests.ScriptedSession("sup:live");
-        var read = new DeviceWorkerV2Tests.ScriptedSession("sup:read");
-        await using var worker = new DeviceWorker(live, read, DeviceWorkerV2Tests.Config("sup"));
+        var live = new DeviceWorkerTests.ScriptedSession("sup:live");
+        var read = new DeviceWorkerTests.ScriptedSession("sup:read");
+        await using var worker = new DeviceWorker(live, read, DeviceWorkerTests.Config("sup"));
 
         Assert.False(await worker.TryReconnectAsync());
         await read.DisconnectAsync();
@@ -46,15 +46,15 @@ public class DeviceWorkerSupervisionTests
     [Fact]
     public async Task A_Failed_Read_Is_Retried_Within_The_Retry_Limit_Long_Before_The_Interval()
     {
-        var read = new DeviceWorkerV2Tests.ScriptedSession("retry:read");
+        var read = new DeviceWorkerTests.ScriptedSession("retry:read");
         read.EnqueueRead(new AttendanceReadResult(AttendanceReadStatus.TransportError, "ReadTimeGLogData", "SSR_GetGeneralLogData",
             [], 0, -2, "connection lost"));
         // A one-minute interval: only the failure retry can bring the second read within the wait.
-        await using var worker = new DeviceWorker(new DeviceWorkerV2Tests.ScriptedSession("retry:live"), read,
-            DeviceWorkerV2Tests.Config("retry", readIntervalMs: 60_000, failureRetryLimit: 1, failureRetryBackoffMs: 50));
+        await using var worker = new DeviceWorker(new DeviceWorkerTests.ScriptedSession("retry:live"), read,
+            DeviceWorkerTests.Config("retry", readIntervalMs: 60_000, failureRetryLimit: 1, failureRetryBackoffMs: 50));
         await worker.StartAsync();
 
-        await DeviceWorkerV2Tests.WaitUntil(() => worker.Health.ReadsCompleted >= 2, timeoutMs: 6000);
+        await DeviceWorkerTests.WaitUntil(() => worker.Health.ReadsCompleted >= 2, timeoutMs: 6000);
         Assert.Equal(0, worker.Health.ConsecutiveReadFailures);
         Assert.Equal("TransportError: connection lost", worker.Health.LastReadError);
     }

@@ -279,10 +279,10 @@ public class HostUploadActivationTests : IAsyncLifetime
         await _store.UpsertPunchAsync(Punch("AC", 11, "act-acq"));
 
         // Separate scripted live and read sessions let reconnects be counted for each one.
-        var live = new DeviceWorkerV2Tests.ScriptedSession("act:live");
-        var read = new DeviceWorkerV2Tests.ScriptedSession("act:read");
+        var live = new DeviceWorkerTests.ScriptedSession("act:live");
+        var read = new DeviceWorkerTests.ScriptedSession("act:read");
         await using var worker = new DeviceWorker(
-            live, read, DeviceWorkerV2Tests.Config("act-acq", 120, 0, 50, true));
+            live, read, DeviceWorkerTests.Config("act-acq", 120, 0, 50, true));
 
         // the upload runtime is independent of the device worker; the device worker starts regardless of Laravel state.
         await using var runtime = new UploadRuntime(_store, new CheckingBackend(_store) { ForceFailure = FailureClass.HttpUnavailable });
@@ -298,8 +298,8 @@ public class HostUploadActivationTests : IAsyncLifetime
 
         try
         {
-            await DeviceWorkerV2Tests.WaitUntil(() => worker.Health.ReadsCompleted >= 1, timeoutMs: 5000);
-            await DeviceWorkerV2Tests.WaitUntil(async () =>
+            await DeviceWorkerTests.WaitUntil(() => worker.Health.ReadsCompleted >= 1, timeoutMs: 5000);
+            await DeviceWorkerTests.WaitUntil(async () =>
             {
                 var stats = await _store.GetUploadStatsAsync("act-acq");
                 return stats.Retry >= 1;

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace AttendanceHub.Sync.Tests;
 
-/// <summary>Phase 2E — dual-session architecture (offline).</summary>
-public class Phase2EDualSessionTests
+/// <summary>Dual-session architecture (offline).</summary>
+public class DualSessionTests
 {
     [Fact]
     public void DualComDevice_Creates_Independent_Sessions_And_Owners()

@@ -7,9 +7,9 @@ using Xunit;
 namespace AttendanceHub.Sync.Tests;
 
 /// <summary>
-/// Phase 4 — upload scenarios P01–P20.
+/// Upload scenarios P01–P20.
 /// </summary>
-public class Phase4UploadTests : IAsyncLifetime
+public class UploadTests : IAsyncLifetime
 {
     private string _dbPath = null!;
     private SQLiteSyncStore _store = null!;
@@ -19,7 +19,7 @@ public class Phase4UploadTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         // Each test gets its own database file, so rows from one test never appear in another.
-        _dbPath = Path.Combine(Path.GetTempPath(), "ahub-phase4", Guid.NewGuid().ToString("N") + ".db");
+        _dbPath = Path.Combine(Path.GetTempPath(), "ahub-upload", Guid.NewGuid().ToString("N") + ".db");
         Directory.CreateDirectory(Path.GetDirectoryName(_dbPath)!);
         _store = new SQLiteSyncStore(_dbPath);
         await _store.InitializeAsync();
@@ -62,7 +62,7 @@ public class Phase4UploadTests : IAsyncLifetime
     {
         await _store.UpsertPunchAsync(Punch("A", 9));
         // The second upsert of an identical punch overwrites the first rather than adding a row.
-        await _store.UpsertPunchAsync(Punch("A", 9)); // phase 3 idempotent overwrite
+        await _store.UpsertPunchAsync(Punch("A", 9)); // idempotent overwrite
         await _worker.RunOnceAsync(new[] { "dev1" }, 100);
         var rows = await _store.ListPunchesAsync("dev1", 100);
         // Resetting a Sent row to Pending forces a second upload of the same identity; the backend

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AttendanceHub.Sync.Tests;
 
-public class Phase3DomainTests
+public class DomainTests
 {
     [Fact]
     public void PunchType_Is_Not_Identity()

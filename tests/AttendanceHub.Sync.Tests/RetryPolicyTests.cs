@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AttendanceHub.Sync.Tests;
 
-public class Phase4RetryPolicyTests
+public class RetryPolicyTests
 {
     [Fact]
     public void Backoff_Grows_And_Caps()

@@ -11,13 +11,13 @@ using Xunit;
 namespace AttendanceHub.Sync.Tests;
 
 /// <summary>
-/// v2 device-oversight / dual-session tests.
+/// Device-oversight / dual-session tests.
 /// Focus: live channel NEVER blocked by read, scheduler lifecycle,
 /// single-flight read gate, failure isolation, STA/pump independence,
 /// read-only recovery (missed punch without live event) and repeated
 /// full reads converging to one row per punch.
 /// </summary>
-public class DeviceWorkerV2Tests
+public class DeviceWorkerTests
 {
     // ------------------------------------------------------------------
     // Config helper
@@ -215,7 +215,7 @@ public class DeviceWorkerV2Tests
     {
         // Each test gets its own database file, named by a fresh GUID, so parallel test classes
         // and earlier runs never share rows.
-        var dbPath = Path.Combine(Path.GetTempPath(), "ahub-v2", Guid.NewGuid().ToString("N") + ".db");
+        var dbPath = Path.Combine(Path.GetTempPath(), "ahub-device-worker", Guid.NewGuid().ToString("N") + ".db");
         Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
 
         await using var store = new SQLiteSyncStore(dbPath);
@@ -292,7 +292,7 @@ public class DeviceWorkerV2Tests
     [Fact]
     public async Task Read_Only_Recovery_Inserts_Missed_Punch_With_Reconciliation_Source()
     {
-        var dbPath = Path.Combine(Path.GetTempPath(), "ahub-v2", Guid.NewGuid().ToString("N") + ".db");
+        var dbPath = Path.Combine(Path.GetTempPath(), "ahub-device-worker", Guid.NewGuid().ToString("N") + ".db");
         Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
 
         await using var store = new SQLiteSyncStore(dbPath);
@@ -350,7 +350,7 @@ public class DeviceWorkerV2Tests
     [Fact]
     public async Task Repeated_Full_Reads_Insert_Once_Then_Duplicates_Only()
     {
-        var dbPath = Path.Combine(Path.GetTempPath(), "ahub-v2", Guid.NewGuid().ToString("N") + ".db");
+        var dbPath = Path.Combine(Path.GetTempPath(), "ahub-device-worker", Guid.NewGuid().ToString("N") + ".db");
         Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
         await using var store = new SQLiteSyncStore(dbPath);
         await store.InitializeAsync();

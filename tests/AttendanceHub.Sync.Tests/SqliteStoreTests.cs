@@ -13,14 +13,14 @@ using Xunit;
 
 namespace AttendanceHub.Sync.Tests;
 
-public class Phase3SqliteStoreTests : IAsyncLifetime
+public class SqliteStoreTests : IAsyncLifetime
 {
     private string _dbPath = null!;
     private SQLiteSyncStore _store = null!;
 
     public async Task InitializeAsync()
     {
-        _dbPath = Path.Combine(Path.GetTempPath(), "ahub-phase3", Guid.NewGuid().ToString("N") + ".db");
+        _dbPath = Path.Combine(Path.GetTempPath(), "ahub-sqlite-store", Guid.NewGuid().ToString("N") + ".db");
         Directory.CreateDirectory(Path.GetDirectoryName(_dbPath)!);
         // Each test gets its own database file in a GUID-named file under a shared temp folder.
         // createIfMissing is false here, yet InitializeAsync still has to set up the new file, as
@@ -345,7 +345,7 @@ public class Phase3SqliteStoreTests : IAsyncLifetime
     [Fact]
     public async Task T15_Schema_Migration_From_Empty_Db()
     {
-        var tempDb = Path.Combine(Path.GetTempPath(), "ahub-phase3", Guid.NewGuid().ToString("N") + ".db");
+        var tempDb = Path.Combine(Path.GetTempPath(), "ahub-sqlite-store", Guid.NewGuid().ToString("N") + ".db");
         await using var store = new SQLiteSyncStore(tempDb, null, createIfMissing: false);
 
         await store.InitializeAsync();

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace AttendanceHub.Sync.Tests;
 
-/// <summary>Phase 2H — normalized read result + read-session probe/watermark design (offline).</summary>
-public class Phase2NormalizedReadTests
+/// <summary>Normalized read result + read-session probe/watermark design (offline).</summary>
+public class NormalizedReadTests
 {
     private static RawAttendanceEvent Ev(string pin, int y, int mo, int d, int h, int mi, int s)
         => new(1, pin, false, 0, 1, y, mo, d, h, mi, s, 0, "SSR_GetGeneralLogData", DateTimeOffset.UtcNow);
