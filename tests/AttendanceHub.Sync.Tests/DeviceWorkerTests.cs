@@ -54,7 +54,7 @@ public class DeviceWorkerTests
             "OnAttTransactionEx", DateTimeOffset.UtcNow);
 
     // ------------------------------------------------------------------
-    // 1. Runtime creates independent sessions
+    // Runtime creates independent sessions
     // ------------------------------------------------------------------
     [Fact]
     public async Task DeviceRuntime_Creates_Independent_Live_And_Read_Sessions()
@@ -88,7 +88,7 @@ public class DeviceWorkerTests
     }
 
     // ------------------------------------------------------------------
-    // 2. Live session must not own read APIs
+    // Live session must not own read APIs
     // ------------------------------------------------------------------
     [Fact]
     public async Task Live_Session_Refuses_Read_APIs()
@@ -118,7 +118,7 @@ public class DeviceWorkerTests
     }
 
     // ------------------------------------------------------------------
-    // 3. Concurrent reads are serialised through the read gate
+    // Concurrent reads are serialised through the read gate
     // ------------------------------------------------------------------
     [Fact]
     public async Task Concurrent_Reads_Are_Serialized_Through_Read_Gate()
@@ -152,8 +152,8 @@ public class DeviceWorkerTests
     }
 
     // ------------------------------------------------------------------
-    // 4. Read failure does not block live events, does not recreate the
-    //    live session, and the scheduler continues afterwards.
+    // Read failure does not block live events, does not recreate the
+    // live session, and the scheduler continues afterwards.
     // ------------------------------------------------------------------
     [Fact]
     public async Task Read_Failure_Does_Not_Affect_Live_And_Scheduler_Recovers()
@@ -176,7 +176,7 @@ public class DeviceWorkerTests
         var gotLive = false;
         await WaitUntil(() =>
         {
-            if (worker.RealtimeReader.TryRead(out var e))
+            if (worker.RealtimeReader.TryRead(out _))
             {
                 gotLive = true;
             }
@@ -207,8 +207,8 @@ public class DeviceWorkerTests
     }
 
     // ------------------------------------------------------------------
-    // 7. End-to-end reconciliation: a live event and repeated reads of the
-    //    same punch converge to ONE canonical attendance_punches row.
+    // End-to-end reconciliation: a live event and repeated reads of the
+    // same punch converge to ONE canonical attendance_punches row.
     // ------------------------------------------------------------------
     [Fact]
     public async Task Both_Live_And_Repeated_Reads_Persist_One_Canonical_Row()
@@ -286,8 +286,8 @@ public class DeviceWorkerTests
         }
     }
 
-    // 8. Read-only recovery: no live event -> read is the recovery
-    //    mechanism for the missed punch.
+    // Read-only recovery: no live event -> read is the recovery
+    // mechanism for the missed punch.
     // ------------------------------------------------------------------
     [Fact]
     public async Task Read_Only_Recovery_Inserts_Missed_Punch_With_Reconciliation_Source()
@@ -344,8 +344,8 @@ public class DeviceWorkerTests
         }
     }
 
-    // 9. Repeated low-frequency full reads: first insert. Subsequent repeated
-    //    runs only update occurrenceCount.
+    // Repeated low-frequency full reads: first insert. Subsequent repeated
+    // runs only update occurrenceCount.
     // ------------------------------------------------------------------
     [Fact]
     public async Task Repeated_Full_Reads_Insert_Once_Then_Duplicates_Only()
@@ -436,8 +436,7 @@ public class DeviceWorkerTests
         var deadline = Environment.TickCount64 + timeoutMs;
         while (Environment.TickCount64 < deadline)
         {
-            var v = await cond();
-            if (v)
+            if (await cond())
             {
                 return;
             }
@@ -445,8 +444,7 @@ public class DeviceWorkerTests
         }
         // Same final check as the sync overload. The async condition is awaited once more after
         // the deadline before asserting.
-        var done = await cond();
-        Assert.True(done, $"async condition not met within {timeoutMs} ms");
+        Assert.True(await cond(), $"async condition not met within {timeoutMs} ms");
     }
 
     internal static RawAttendanceEvent Sample(string pin, int sec) =>
@@ -536,15 +534,15 @@ public class DeviceWorkerTests
             AttendanceReadRequest request, CancellationToken cancellationToken = default)
         {
             // The Interlocked counter makes the in-flight count exact, so if the worker ever let
-            // two reads overlap, dbg would reach 2 here and MaxConcurrentReads would record it.
+            // two reads overlap, inFlight would reach 2 here and MaxConcurrentReads would record it.
             // The 80 ms delay below keeps each read open long enough for an overlap to show.
-            var dbg = Interlocked.Increment(ref _active);
+            var inFlight = Interlocked.Increment(ref _active);
             // This compare-then-assign is not atomic, but the result only matters when it rises
             // above 1, and a test that lost that race would still see at least one overlapping
             // value.
-            if (dbg > MaxConcurrentReads)
+            if (inFlight > MaxConcurrentReads)
             {
-                MaxConcurrentReads = dbg;
+                MaxConcurrentReads = inFlight;
             }
             Interlocked.Increment(ref ReadCalls);
             try
