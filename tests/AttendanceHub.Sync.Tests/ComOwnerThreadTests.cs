@@ -69,7 +69,7 @@ public class ComOwnerThreadTests
         owner.Start();
         // After the 600 ms pause the owner must still respond, showing its pump keeps servicing
         // work while idle instead of stalling or exiting.
-        await System.Threading.Tasks.Task.Delay(600); // go idle
+        await Task.Delay(600); // go idle
         var wokeOn = await owner.InvokeAsync(() => true, "idle-wake", TimeSpan.FromSeconds(5));
         Assert.True(wokeOn);
         Assert.True(owner.IsRunning);

@@ -46,7 +46,7 @@ public class DomainTests
         // The future-dated punch at 20:00 is later than the valid one at 10:00, yet the candidate
         // must stay at 10:00, because a FutureTimestamp punch may not advance the checkpoint.
         var candidate = ReconciliationWatermark.ComputeAdvanceCandidate(new[] { valid, future });
-        Assert.Equal((DateTimeOffset?)valid.PunchTime, candidate);
+        Assert.Equal(valid.PunchTime, candidate);
     }
 }
 

@@ -38,8 +38,7 @@ public class GenerationRejectionTests
         session.Emit(new RawAttendanceEvent(session.Generation, "42", false, 0, 1, 2026, 9, 22, 10, 0, 1, 0, "OnAttTransactionEx", DateTimeOffset.UtcNow));
         // The 200 ms token bounds the wait so a forwarded event that never arrives fails the test
         // instead of hanging it.
-        var cur = await worker.RealtimeReader.WaitToReadAsync(new CancellationTokenSource(200).Token);
-        Assert.True(cur);
+        Assert.True(await worker.RealtimeReader.WaitToReadAsync(new CancellationTokenSource(200).Token));
         Assert.True(worker.RealtimeReader.TryRead(out var got));
         Assert.Equal("42", got.PersonnelCode);
         // The count stays at 1, showing an event carrying the current generation is not counted as

@@ -146,12 +146,12 @@ public class HostUploadActivationTests : IAsyncLifetime
         public bool SawSendingWithPendingZero;
         public int Commits;
         public FailureClass? ForceFailure { get; set; }
-        private readonly System.Collections.Generic.HashSet<string> _seen = new(StringComparer.Ordinal);
+        private readonly HashSet<string> _seen = new(StringComparer.Ordinal);
 
         public CheckingBackend(ISyncStore store) => _store = store;
 
         public async Task<UploadHttpResult> UploadBatchAsync(
-            string batchId, System.Collections.Generic.IReadOnlyList<UploadRecord> records,
+            string batchId, IReadOnlyList<UploadRecord> records,
             CancellationToken ct = default)
         {
             // A forced failure returns before any stats are read or acks built, so nothing counts
@@ -171,7 +171,7 @@ public class HostUploadActivationTests : IAsyncLifetime
                 SawSendingWithPendingZero = true;
             }
 
-            var acks = new System.Collections.Generic.List<RecordAck>();
+            var acks = new List<RecordAck>();
             foreach (var r in records)
             {
                 // HashSet.Add returns false for a key already seen, so a resend is acknowledged as

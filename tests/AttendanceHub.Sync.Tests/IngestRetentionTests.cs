@@ -176,7 +176,7 @@ public class IngestRetentionTests : IAsyncLifetime
     /// the read cursor.
     /// </summary>
     [Fact]
-    public async Task R04_Expired_Never_Adances_The_Watermark_But_Recent_Rows_Still_Do()
+    public async Task R04_Expired_Never_Advances_The_Watermark_But_Recent_Rows_Still_Do()
     {
         var now = DateTimeOffset.UtcNow;
         var retention = TimeSpan.FromDays(90);
